@@ -1,0 +1,22 @@
+using UnityEngine;
+
+/// <summary>
+/// Data structure to hold all necessary data regarding a player, both client side and server side
+/// </summary>
+public class Player
+{
+    public string name;
+    public int id;
+    public NetworkPlayerController networkPlayerController { get; private set; }
+
+    public Player(string name, int id)
+    {
+        this.name = name;
+        this.id = id;
+    }
+
+    public void SetNetworkPlayer(NetworkPlayerController networkPlayerController)
+    {
+        this.networkPlayerController = networkPlayerController;
+    }
+}
