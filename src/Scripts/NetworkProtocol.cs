@@ -1,0 +1,9 @@
+public static class NetworkProtocol
+{
+    public static class Datagrams
+    {
+        public enum TCP { Undefined, ClientDisconnect, ServerConnectionConfirmation, ServerConnection, ServerDisconnection, ServerStartGame }
+
+        public enum UDP_2 { Undefined, PlayerMovement }
+    }
+}
