@@ -36,7 +36,11 @@ public class Jobs
     }
 
     [Fact]
-    public void QuitEndsTheProgram() => Assert.True(new OtherPlayer("quit").process.WaitForExit(20000));
+    public void QuitEndsTheProgram()
+    {
+        var player = new OtherPlayer("quit");
+        Play.Until(() => player.process.HasExited);
+    }
 
     static PlayerController Level()
     {

@@ -13,10 +13,9 @@ public class Object
 {
     public string name;
     internal bool destroyed;
-    static readonly List<GameObject> toDestroy = new();
 
     public static implicit operator bool(Object o) => o != null && !o.destroyed;
-    public static void Destroy(Object o) => toDestroy.Add((GameObject)o);
+    public static void Destroy(Object o) => Engine.toDestroy.Add((GameObject)o);
     public static void DontDestroyOnLoad(Object o) => ((GameObject)o).kept = true;
 
     // A prefab is an asset: outside the scene, its frames and its unloading.
@@ -26,21 +25,15 @@ public class Object
         return prefab;
     }
 
-    public static T Instantiate<T>(T original, Transform parent = null) where T : Object
+    public static T Instantiate<T>(T original, Transform parent = null) where T : Component
     {
         var map = new Dictionary<Object, Object>();
-        var copy = (original as GameObject ?? (original as Component).gameObject).Copy(map, parent);
+        var copy = original.gameObject.Copy(map, parent);
         foreach (var c in map.Values.OfType<Component>())
             foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 if (f.GetValue(c) is Object v && map.TryGetValue(v, out var n)) f.SetValue(c, n);
         copy.Activate();
         return (T)map[original];
-    }
-
-    internal static void DestroyPending()
-    {
-        foreach (var o in toDestroy.ToArray()) o.Kill();
-        toDestroy.Clear();
     }
 }
 
@@ -115,7 +108,7 @@ public class GameObject : Object
 
     internal IEnumerable<MonoBehaviour> Behaviours() => activeSelf
         ? components.OfType<MonoBehaviour>().Where(b => b.enabled).Concat(transform.children.SelectMany(t => t.gameObject.Behaviours()))
-        : Enumerable.Empty<MonoBehaviour>();
+        : new MonoBehaviour[0];
 }
 
 public class Component : Object
@@ -213,6 +206,7 @@ public class Transform : Component, IEnumerable
 public static class Engine
 {
     internal static readonly List<Coroutine> coroutines = new();
+    internal static readonly List<GameObject> toDestroy = new();
     static readonly Stopwatch clock = new();
 
     public static void Frame()
@@ -225,6 +219,7 @@ public static class Engine
         foreach (var b in live.Where(b => b)) b.Call("Update");
         foreach (var c in coroutines.ToArray()) c.Step();
         coroutines.RemoveAll(c => c.done);
-        Object.DestroyPending();
+        toDestroy.ForEach(g => g.Kill());
+        toDestroy.Clear();
     }
 }
