@@ -1,5 +1,4 @@
-// The start: does Unity's part. It builds the scenes, runs the frames and turns each typed command into the
-// UI event a player would cause.
+// The start: does Unity's part. It builds the scenes, runs the frames and turns typed commands into UI events.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

@@ -78,7 +78,7 @@ public class OtherPlayer : IDisposable
 
     public void Say(params string[] commands) => Array.ForEach(commands, process.StandardInput.WriteLine);
 
-    // Runs the host's frames until a screen of this player's matches the pattern.
+    // Runs the host's frames until this player's screen matches.
     public void Sees(string pattern)
     {
         lock (output) output.Clear();

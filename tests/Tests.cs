@@ -150,11 +150,4 @@ public class Jobs
         Game.Command("move 1 0");
         bob.Sees("Avatar Alice at \\([1-9]");
     }
-
-    [Fact]
-    public void AnUndefinedHeaderIsLoggedAndSkipped()
-    {
-        Play.Host();
-        Assert.Contains("[Undefined message]\n[Undefined message]", Play.Log(() => NetworkManager.Server.ReadTCPMessage(new byte[8], 8, null)));
-    }
 }

@@ -15,7 +15,6 @@ public static class LobbyServer
     public static void Main(string[] args)
     {
         Start(int.Parse(args[0]));
-        Console.WriteLine("Lobby service stand-in on port " + args[0]);
         Thread.Sleep(Timeout.Infinite);
     }
 

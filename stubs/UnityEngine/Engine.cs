@@ -136,7 +136,7 @@ public class MonoBehaviour : Behaviour
         return c;
     }
 
-    // Unity calls Awake, OnEnable, Start and Update by name; an exception is logged and the frames go on.
+    // Unity calls its messages by name; an exception is logged and the frames go on.
     internal void Call(string method)
     {
         try { GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null); }
@@ -144,7 +144,7 @@ public class MonoBehaviour : Behaviour
     }
 }
 
-// Waits a frame on null, else for the Coroutine, IEnumerator or AsyncOperation it was given.
+// Waits a frame on null, else for the routine or operation it was given.
 public class Coroutine(MonoBehaviour owner, IEnumerator routine)
 {
     object wait;

@@ -21,8 +21,6 @@ public class MultipartFormDataSection(string name, string data) : IMultipartForm
 
 public class DownloadHandler { public string text { get; internal set; } = ""; }
 
-public class UnityWebRequestAsyncOperation : AsyncOperation;
-
 public class UnityWebRequest
 {
     static readonly HttpClient client = new();
@@ -41,9 +39,9 @@ public class UnityWebRequest
         return new() { send = () => client.PostAsync(uri, content) };
     }
 
-    public UnityWebRequestAsyncOperation SendWebRequest()
+    public AsyncOperation SendWebRequest()
     {
-        var operation = new UnityWebRequestAsyncOperation();
+        var operation = new AsyncOperation();
         Task.Run(async () =>
         {
             try
