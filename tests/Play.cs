@@ -43,7 +43,7 @@ public static class Play
     {
         Lobby();
         Game.Command("name " + name);
-        Game.Command("room Crypt");
+        Game.Command("room Bob's \\ Crypt");
         Game.Command("create");
         Until(() => Game.room.gameObject.activeSelf && NetworkManager.Server.isConnected);
     }

@@ -21,8 +21,8 @@ public class Jobs
         Game.Command("create");
         Assert.Null(NetworkManager.Server);
         Play.Host("");
-        Assert.Equal("Crypt<:>127.0.0.1<:>127.0.0.1<:>50100<|>", Play.Rows());
-        Assert.Equal(("Crypt", "Peter", true), (Game.room.lobbyRoomName.text, Play.Listed(Game.room.scrollContent), Game.room.startButton.interactable));
+        Assert.Equal("Bob's \\ Crypt<:>127.0.0.1<:>127.0.0.1<:>50100<|>", Play.Rows());
+        Assert.Equal(("Bob's \\ Crypt", "Peter", true), (Game.room.lobbyRoomName.text, Play.Listed(Game.room.scrollContent), Game.room.startButton.interactable));
     }
 
     [Fact]
@@ -113,7 +113,7 @@ public class Jobs
     static OtherPlayer Join(string name)
     {
         var player = new OtherPlayer("name " + name);
-        player.Sees("Name \"Crypt\"");
+        player.Sees("Crypt\"");
         player.Say("join 1");
         Play.Until(() => Play.Listed(Game.room.scrollContent).EndsWith(name));
         return player;

@@ -1,5 +1,6 @@
 // Stand-in for the lobby web service (lobby.example, PHP over MySQL) and for checkip.dyndns.org, reached through http_proxy.
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -37,9 +38,9 @@ public static class LobbyServer
         string answer;
         try
         {
-            if (path.EndsWith("/GetLobbyEntries.php")) answer = Query($"SELECT {form["sel"]} FROM {form["table"]}") is var rows && rows != "" ? rows : "0";
-            else if (path.EndsWith("/SetLobbyEntries.php")) { Query(form["sql"]); answer = "1"; }
-            else answer = $"<html><head><title>Current IP Check</title></head><body>Current IP Address: {context.Request.RemoteEndPoint.Address}</body></html>";
+            if (path.EndsWith("/GetLobbyEntries.php")) answer = Regex.IsMatch(form["sel"] + form["table"], @"^[\w, ]+$") && Query($"SELECT {form["sel"]} FROM {form["table"]}") is var rows && rows != "" ? rows : "0";
+            else if (path.EndsWith("/SetLobbyEntries.php")) { Query(form.ContainsKey("lobbyname") ? "INSERT INTO HorrorLobby VALUES (@lobbyname, @ip, @lan, @port)" : "DELETE FROM HorrorLobby WHERE ip = @ip AND port = @port", form); answer = "1"; }
+            else answer = $"<html><body>Current IP Address: {context.Request.RemoteEndPoint.Address}</body></html>";
         }
         catch (Exception e) { answer = e.Message; }
         var bytes = Encoding.UTF8.GetBytes(answer);
@@ -47,13 +48,14 @@ public static class LobbyServer
         context.Response.Close();
     }
 
-    public static string Query(string sql)
+    public static string Query(string sql, Dictionary<string, string> values = null)
     {
         var rows = new StringBuilder();
         lock (db)
             using (var command = db.CreateCommand())
             {
                 command.CommandText = sql;
+                foreach (var value in values ?? new()) { var parameter = command.CreateParameter(); (parameter.ParameterName, parameter.Value) = ("@" + value.Key, value.Value); command.Parameters.Add(parameter); }
                 using var reader = command.ExecuteReader();
                 while (reader.Read()) rows.Append(string.Join("<:>", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)) + "<|>");
             }

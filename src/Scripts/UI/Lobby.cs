@@ -135,23 +135,19 @@ public class Lobby : MonoBehaviour
 
         yield return Instance.StartCoroutine(IEGetPublicIP((ctx) => { myIp = ctx; }));
 
-        var sql = string.Format(
-            "DELETE FROM `HorrorLobby` WHERE `HorrorLobby`.`ip` = '{0}' AND `HorrorLobby`.`port` = '{1}'",
-            myIp,
-            Server.PORT
-            );
+        var entry = new Dictionary<string, object> { { "ip", myIp }, { "port", Server.PORT } };
 
-        yield return Instance.StartCoroutine(IESend(sql, (ctx) => { gotSent = ctx; }));
+        yield return Instance.StartCoroutine(IESend(entry, (ctx) => { gotSent = ctx; }));
 
         Debug.Log(gotSent ? "[Deleted Lobby]" : "[Delete lobby failed]");
 
         if (refreshList) RefreshLobbyList();
     }
 
-    public static IEnumerator IESend(string sql, Action<bool> gotSent)
+    public static IEnumerator IESend(Dictionary<string, object> entry, Action<bool> gotSent)
     {
         var formData = new List<IMultipartFormSection>();
-        formData.Add(new MultipartFormDataSection("sql", sql));
+        foreach (var field in entry) formData.Add(new MultipartFormDataSection(field.Key, $"{field.Value}"));
         UnityWebRequest uwr = UnityWebRequest.Post(SET_URL, formData);
         yield return uwr.SendWebRequest();
         if (uwr.isNetworkError || uwr.isHttpError)
@@ -179,15 +175,11 @@ public class Lobby : MonoBehaviour
 
         yield return Instance.StartCoroutine(IEGetPublicIP((ctx) => { myIp = ctx; }));
 
-        var sql = string.Format("INSERT INTO HorrorLobby" +
-            " (lobbyname, ip, lan, port) " +
-            "VALUES ('{0}', '{1}', '{2}', '{3}')",
+        var entry = new Dictionary<string, object> { { "lobbyname", roomName }, { "ip", myIp }, { "lan", NetworkManager.GetLANIP() }, { "port", port } };
 
-            roomName?.Replace("\\", "\\\\").Replace("'", "''"), myIp, NetworkManager.GetLANIP(), port);
+        Debug.Log(string.Join(", ", entry));
 
-        Debug.Log(sql);
-
-        yield return Instance.StartCoroutine(IESend(sql, (ctx) => { gotSent = ctx; }));
+        yield return Instance.StartCoroutine(IESend(entry, (ctx) => { gotSent = ctx; }));
 
         Debug.Log(gotSent ? "[Published Lobby]" : "[Lobby publish failed]");
 
