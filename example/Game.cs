@@ -74,7 +74,7 @@ public static class Game
         player = Add<PlayerController>("Player");
         player.gameObject.AddComponent<CharacterController>();
         player.online = true;
-        player.walkSpeed = 0.1f;
+        player.walkSpeed = 2;
         player.cameraVerticalClamp = new Vector2(-80, 80);
         player.cam = Add<Camera>("Camera", player);
         player.torch = Add<Light>("Torch", player.cam);

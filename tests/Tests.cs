@@ -60,7 +60,7 @@ public class Jobs
         Engine.Frame();
         Assert.Equal(90 * Time.deltaTime, body.localEulerAngles.y, 3);
         Assert.Equal(-80, Game.player.cam.transform.localEulerAngles.x);
-        Assert.Equal($"{body.forward * (Game.player.walkSpeed * 1000 * Time.deltaTime * Time.deltaTime)}", $"{body.position}");
+        Assert.Equal($"{body.forward * (Game.player.walkSpeed * Time.deltaTime)}", $"{body.position}");
         Game.Command("move 0 0");
         var stopped = body.position;
         Engine.Frame();

@@ -84,7 +84,7 @@ public class PlayerController : MonoBehaviour
     void MovementUpdate()
     {
         var move = transform.forward * movementInput.y + transform.right * movementInput.x;
-        cc.SimpleMove(move * walkSpeed * 1000 * Time.deltaTime);
+        cc.SimpleMove(move * walkSpeed);
     }
 
     private void CameraMovementUpdate()
