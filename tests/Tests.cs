@@ -123,6 +123,7 @@ public class Jobs
     public void JoinersAreListedByEveryoneAndDroppedWhenTheyLeave()
     {
         Play.Host("Alice");
+        using (var reset = new System.Net.Sockets.TcpClient("127.0.0.1", Server.PORT).Client) reset.LingerState = new(true, 0);
         using var bob = Join("Bob");
         using var carol = Join("Carol");
         bob.Sees("Name \"Bob\"(.|\n)*Alice(.|\n)*Carol\"\n  Start \\(button, not");

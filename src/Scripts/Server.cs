@@ -62,7 +62,9 @@ public class Server
                     Socket handler = tcpSocket.Accept();
 
                     Byte[] headerBytes = new Byte[1024];
-                    int headerByteLength = handler.Receive(headerBytes);
+                    int headerByteLength;
+                    try { headerByteLength = handler.Receive(headerBytes); }
+                    catch (SocketException e) { Debug.Log(e.Message); handler.Close(); continue; }
 
                     Debug.Log("Length " + headerByteLength + ", " + headerBytes.Length);
                     NetworkManager.AddJob(() =>
