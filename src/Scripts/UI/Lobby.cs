@@ -121,9 +121,9 @@ public class Lobby : MonoBehaviour
 
         string ip = myExtIPWWW.downloadHandler.text;
         ip = ip.Substring(ip.IndexOf(":") + 1);
-        ip = ip.Substring(0, ip.IndexOf("<"));
+        ip = ip.Split('<')[0];
 
-        ipRef(IPAddress.Parse(ip.Trim()));
+        if (IPAddress.TryParse(ip.Trim(), out var parsed)) ipRef(parsed);
     }
 
     public static IEnumerator IEDeleteRoom(bool refreshList)

@@ -34,7 +34,7 @@ public class SettingsSlider : MonoBehaviour
     public void UpdateSettings_InputField()
     {
         Debug.Log("Input");
-        float value = float.Parse(inputField.text);
+        if (!float.TryParse(inputField.text, out float value)) value = Mathf.Lerp(range.x, range.y, slider.value);
 
         inputField.text = Mathf.Clamp(value, range.x, range.y).ToString();
         SetSliderValue(value);
