@@ -4,6 +4,6 @@ public static class NetworkProtocol
     {
         public enum TCP { Undefined, ClientDisconnect, ServerConnectionConfirmation, ServerConnection, ServerDisconnection, ServerStartGame }
 
-        public enum UDP_2 { Undefined, PlayerMovement }
+        public enum UDP { Undefined, PlayerMovement }
     }
 }

@@ -49,7 +49,7 @@ public class NetworkWriter
 
     public void WriteUDPDatagram_Movement(Vector3 position, Vector3 forward)
     {
-        Write((int)NetworkProtocol.Datagrams.UDP_2.PlayerMovement);
+        Write((int)NetworkProtocol.Datagrams.UDP.PlayerMovement);
         Write(NetworkManager.MyID);
         Write(position);
         Write(forward);

@@ -171,12 +171,12 @@ public class Server
             switch (header)
             {
                 //Undefined:
-                case (int)NetworkProtocol.Datagrams.UDP_2.Undefined:
+                case (int)NetworkProtocol.Datagrams.UDP.Undefined:
                     Debug.Log("[Undefined message]");
                     break;
 
                 //Movement:
-                case (int)NetworkProtocol.Datagrams.UDP_2.PlayerMovement:
+                case (int)NetworkProtocol.Datagrams.UDP.PlayerMovement:
                     Debug.Log("[MSG] Movement Datagram");
 
                     //Decode
