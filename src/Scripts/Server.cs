@@ -205,8 +205,8 @@ public class Server
         NetworkReader headerReader = new NetworkReader(headerBytes, headerLen);
         Player player = new Player(headerReader.ReadString(), GetFreeID());
 
-        ClientConnection connectionToClient = new ClientConnection(handler, this, player); ;
-        Clients.Add(handler.RemoteEndPoint, connectionToClient); ;
+        ClientConnection connectionToClient = new ClientConnection(handler, this, player);
+        Clients.Add(handler.RemoteEndPoint, connectionToClient);
 
         writer.WriteDatagram_ServerConnectionConfirmation(player.id, ((IPEndPoint)connectionToClient.endPoint).Port);
         writer.WriteDatagram_ServerConnection(100, Lobby.GetPlayerName());

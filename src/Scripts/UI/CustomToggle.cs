@@ -22,7 +22,7 @@ public class CustomToggle : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
     void Start()
     {
         targetText.text = isOn ? onText : offText;
-        targetGraphic.color = targetGraphic.color = isOn ? onColor : offColor;
+        targetGraphic.color = isOn ? onColor : offColor;
     }
 
     public void OnPointerEnter(PointerEventData eventData)
