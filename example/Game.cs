@@ -1,4 +1,4 @@
-// The start: does Unity's part. It builds the scenes, runs the frames and turns typed commands into UI events.
+// Does Unity's part: builds the scenes, runs the frames and turns typed commands into UI events.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

@@ -34,7 +34,7 @@ public static class Play
     {
         NetworkManager.CloseConnections();
         LobbyServer.Query("DELETE FROM HorrorLobby");
-        foreach (var room in rooms) LobbyServer.Query($"INSERT INTO HorrorLobby VALUES ('{room}', '127.0.0.1', '127.0.0.1', 50100)");
+        foreach (var room in rooms) LobbyServer.Query($"INSERT INTO HorrorLobby VALUES ('{room}', '127.0.0.1', '127.0.0.1', {Server.PORT})");
         Game.Load("Lobby");
         Until(() => NetworkManager.MyIP != null && Game.lobby.lobbyContent.childCount == rooms.Length);
     }

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class Jobs
+public class Tests
 {
     [Fact]
     public void LobbyListsOneEntryPerRoomOnRefresh()
@@ -21,7 +21,7 @@ public class Jobs
         Game.Command("create");
         Assert.Null(NetworkManager.Server);
         Play.Host("");
-        Assert.Equal("Bob's \\ Crypt<:>127.0.0.1<:>127.0.0.1<:>50100<|>", Play.Rows());
+        Assert.Equal($"Bob's \\ Crypt<:>127.0.0.1<:>127.0.0.1<:>{Server.PORT}<|>", Play.Rows());
         Assert.Equal(("Bob's \\ Crypt", "Peter", true), (Game.room.lobbyRoomName.text, Play.Listed(Game.room.scrollContent), Game.room.startButton.interactable));
     }
 
